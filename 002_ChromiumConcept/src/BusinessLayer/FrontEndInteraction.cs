@@ -16,6 +16,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Enumerations = ChromiumConcept.BusinessLayer.Models.Enumerations;
+using Monitor = ChromiumConcept.BusinessLayer.Models.Monitor;
 
 namespace ChromiumConcept.BusinessLayer
 {
@@ -59,6 +61,7 @@ namespace ChromiumConcept.BusinessLayer
     }
 
     public void DevTools() {
+      _browser.ShowDevTools();
     }
 
     public string OnLinkClicked(string href) {
@@ -118,7 +121,7 @@ namespace ChromiumConcept.BusinessLayer
       return JsonConvert.SerializeObject(CustomerProperties.IsValid()
         ? CustomerProperties.IsTrial()
           ? Enumerations.LicenseStatus.Trial
-          : Enumerations.LicenseStatus.Licensed
+          : Enumerations.LicenseStatus.Activated
         : Enumerations.LicenseStatus.Expired);
     }
 
@@ -167,7 +170,7 @@ namespace ChromiumConcept.BusinessLayer
         LastName = cp.LastName,
         LicenseType = cp.LicenseType == Constants.LicenseTypes.Permanent
           ? LicenseType.Permanent
-          : LicenseType.Subscription,
+          : LicenseType.Yearly,
         NumberOfDisplays = cp.MonitorsNum,
         OrganizationName = cp.BusinessName,
         Telephone = cp.TelNumber,
