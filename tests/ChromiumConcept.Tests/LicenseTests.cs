@@ -41,6 +41,8 @@ namespace ChromiumConcept.Tests
         public void FreshMachineIsInTrialWithAPermanentPlaceholderLicense()
         {
             Assert.Equal("1", FrontEnd.GetLicenseStatus());
+            FrontEnd.UpdateLicenseStatus();
+            Assert.Equal("window.updateLicenseStatus(1)", WaitForScript("window.updateLicenseStatus("));
             Assert.Equal(CustomerProperties.RegistryGetStartDate(), CustomerProperties.RegistryGetStartDate());
 
             var license = JsonConvert.DeserializeObject<License>(FrontEnd.GetLicense());
@@ -61,6 +63,18 @@ namespace ChromiumConcept.Tests
             var preset = JsonConvert.DeserializeObject<Preset>(FrontEnd.GetCurrentPreset());
             Assert.True(preset._AutoOpenLicense);
             Assert.Empty(preset._ExtendedGroup.Monitors);
+        }
+
+        [Fact]
+        public void MailLinkOpensTheDefaultBrowser()
+        {
+            var log = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("IEXPLORE_LOG", log);
+            Assert.Equal("mailto:license@localhost", FrontEnd.OnLinkClicked("license@localhost"));
+            for (var i = 0; i < 50 && new FileInfo(log).Length == 0; i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal("mailto:license@localhost", File.ReadAllText(log).Trim());
+            File.Delete(log);
         }
 
         [Fact]

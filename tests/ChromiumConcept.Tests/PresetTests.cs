@@ -5,6 +5,8 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 using Monitor = ChromiumConcept.BusinessLayer.Models.Monitor;
 
@@ -161,6 +163,36 @@ namespace ChromiumConcept.Tests
             FrontEnd.IdentifyMonitors(JsonConvert.SerializeObject(preset));
             Assert.Equal("window.displaySettingsAlert([\"Unplugged\"])", WaitForScript("window.displaySettingsAlert("));
             Assert.True(Utils.ShowIdSlash);
+        }
+
+        [Fact]
+        public void OkAppliesThenClosesTheMainWindow()
+        {
+            InstallDriver(1, 2);
+            var form = new Form();
+            form.Show();
+            Utils.MainForm = form;
+            try
+            {
+                FrontEnd.Ok(FrontEnd.GetCurrentPreset());
+                for (var i = 0; i < 100 && !form.IsDisposed; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+                Assert.True(form.IsDisposed);
+            }
+            finally
+            {
+                Utils.MainForm = null;
+            }
+        }
+
+        [Fact]
+        public void DevToolsAreRequestedFromTheBrowser()
+        {
+            FrontEnd.DevTools();
+            Assert.Equal("ShowDevTools()", WaitForScript("ShowDevTools"));
         }
 
         [Fact]
