@@ -20,6 +20,7 @@ namespace CefSharp.WinForms
 {
     public class ChromiumWebBrowser : Control
     {
+        private static readonly object _outputLock = new object();
         private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
         private Thread _reader;
 
@@ -59,7 +60,7 @@ namespace CefSharp.WinForms
 
         private static void WriteLine(string line)
         {
-            lock (typeof(ChromiumWebBrowser))
+            lock (_outputLock)
             {
                 Console.Out.WriteLine(line);
                 Console.Out.Flush();

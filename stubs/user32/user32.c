@@ -12,6 +12,7 @@
 #include <stdio.h>
 #include <string.h>
 #include <stdint.h>
+#include <stddef.h>
 #include <X11/Xlib.h>
 #include <X11/extensions/Xinerama.h>
 
@@ -63,6 +64,9 @@ typedef struct {
     char DeviceKey[128];
 } DISPLAY_DEVICEA;
 
+/* Everything after cb */
+#define CLEAR(dd) memset((dd)->DeviceName, 0, sizeof *(dd) - offsetof(DISPLAY_DEVICEA, DeviceName))
+
 #define DISPLAY_DEVICE_ATTACHED_TO_DESKTOP 0x1
 #define DISPLAY_DEVICE_ACTIVE 0x1
 #define DISPLAY_DEVICE_ATTACHED 0x2
@@ -79,10 +83,7 @@ int EnumDisplayDevices(const char *device, uint32_t index, DISPLAY_DEVICEA *dd, 
         if (index >= (uint32_t)count)
             return 0;
         n = index + 1;
-        memset(dd->DeviceName, 0, sizeof dd->DeviceName);
-        memset(dd->DeviceString, 0, sizeof dd->DeviceString);
-        memset(dd->DeviceID, 0, sizeof dd->DeviceID);
-        memset(dd->DeviceKey, 0, sizeof dd->DeviceKey);
+        CLEAR(dd);
         snprintf(dd->DeviceName, sizeof dd->DeviceName, "\\\\.\\DISPLAY%d", n);
         snprintf(dd->DeviceString, sizeof dd->DeviceString, "USB Wall Display Adapter");
         snprintf(dd->DeviceID, sizeof dd->DeviceID, "USB\\VID_0000&PID_0001\\%04d", n);
@@ -93,10 +94,7 @@ int EnumDisplayDevices(const char *device, uint32_t index, DISPLAY_DEVICEA *dd, 
     /* One monitor on each adapter */
     if (index != 0 || sscanf(device, "\\\\.\\DISPLAY%d", &n) != 1 || n < 1 || n > count)
         return 0;
-    memset(dd->DeviceName, 0, sizeof dd->DeviceName);
-    memset(dd->DeviceString, 0, sizeof dd->DeviceString);
-    memset(dd->DeviceID, 0, sizeof dd->DeviceID);
-    memset(dd->DeviceKey, 0, sizeof dd->DeviceKey);
+    CLEAR(dd);
     snprintf(dd->DeviceName, sizeof dd->DeviceName, "\\\\.\\DISPLAY%d\\Monitor0", n);
     snprintf(dd->DeviceString, sizeof dd->DeviceString, "Generic PnP Monitor");
     snprintf(dd->DeviceID, sizeof dd->DeviceID, "MONITOR\\UWM%04d\\{4d36e96e-e325-11ce-bfc1-08002be10318}\\%04d", n, n);
