@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 
 namespace ChromiumConcept
@@ -12,12 +13,20 @@ namespace ChromiumConcept
         /// </summary>
         public static void Refresh(Form form)
         {
+            Run(form, () => form.Refresh());
+        }
+
+        /// <summary>
+        /// Runs the action on the form's thread; does nothing without a shown form
+        /// </summary>
+        public static void Run(Form form, Action action)
+        {
             if (form == null || form.IsDisposed || !form.IsHandleCreated)
                 return;
             if (form.InvokeRequired)
-                form.Invoke((MethodInvoker)form.Refresh);
+                form.Invoke(action);
             else
-                form.Refresh();
+                action();
         }
     }
 }

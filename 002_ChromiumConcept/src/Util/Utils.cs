@@ -59,23 +59,9 @@ namespace ChromiumConcept.Util
             _screensList = null;
         }
 
-        /// <summary>
-        /// Runs the action on the main form's thread; does nothing without a main form
-        /// </summary>
-        private static void OnMainForm(Action action)
-        {
-            var form = MainForm;
-            if (form == null || form.IsDisposed || !form.IsHandleCreated)
-                return;
-            if (form.InvokeRequired)
-                form.Invoke(action);
-            else
-                action();
-        }
-
         public static void CloseApp()
         {
-            OnMainForm(() => MainForm.Close());
+            ThreadHelperClass.Run(MainForm, () => MainForm.Close());
         }
 
         /// <summary>
@@ -86,7 +72,7 @@ namespace ChromiumConcept.Util
             get { return _progressForm != null; }
             set
             {
-                OnMainForm(() =>
+                ThreadHelperClass.Run(MainForm, () =>
                 {
                     if (value && _progressForm == null)
                     {

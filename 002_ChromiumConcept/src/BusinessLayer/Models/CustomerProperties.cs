@@ -123,9 +123,16 @@ namespace ChromiumConcept.BusinessLayer.Models
 
             var cp = LoadDecrypted();
             return cp != null
-                && cp.MacAddresses != null
-                && cp.MacAddresses.Intersect(GetMACAddresses()).Any()
+                && cp.IsForThisMachine()
                 && (cp.ExpirationData == null || cp.ExpirationData > SSHUtilities.GetDate());
+        }
+
+        /// <summary>
+        /// True when the licence names one of this machine's MAC addresses
+        /// </summary>
+        private bool IsForThisMachine()
+        {
+            return MacAddresses != null && MacAddresses.Intersect(GetMACAddresses()).Any();
         }
 
         /// <summary>
@@ -162,7 +169,7 @@ namespace ChromiumConcept.BusinessLayer.Models
 
             var encrypted = File.ReadAllText(path).Trim();
             var cp = Parse(encrypted);
-            if (cp == null || cp.MacAddresses == null || !cp.MacAddresses.Intersect(GetMACAddresses()).Any())
+            if (cp == null || !cp.IsForThisMachine())
             {
                 log.WarnFormat("{0} is not a licence for this machine.", path);
                 return;
