@@ -138,6 +138,27 @@ namespace ChromiumConcept.Tests
         }
 
         [Fact]
+        public void SaveKeepsWallNumbersWhenAWallHasNoMonitorList()
+        {
+            using (var deviceMap = InstallDriver(1, 2))
+                deviceMap.CreateSubKey(Utils.ScreensList[1]).SetValue("OriginX", 10);
+            var walls = new List<Wall>
+            {
+                new Wall { Id = 0, Columns = 1, Monitors = null },
+                new Wall { Id = 1, Columns = 2, IsAligned = true, Monitors = new List<Monitor> { new Monitor { ScreenName = Utils.ScreensList[2], GroupId = 1 } } }
+            };
+
+            var reg = new RegistryManager();
+            Assert.True(reg.Save(null, null, walls));
+            var wDisplay = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OSBASE\WDISPLAY");
+            Assert.Equal(2, wDisplay.GetValue("WallCount"));
+            Assert.Equal(1, wDisplay.OpenSubKey("Wall0").GetValue("WallDisplayCol"));
+            Assert.Equal(2, wDisplay.OpenSubKey("Wall1").GetValue("WallDisplayCol"));
+            Assert.Equal(unchecked((int)0x80000001), reg.DeviceMap.GetValue(Utils.ScreensList[2]));
+            Assert.Empty(reg.DeviceMap.GetSubKeyNames());
+        }
+
+        [Fact]
         public void WallPropertiesOfAMissingWallKeyAreZero()
         {
             InstallDriver(1, 2);

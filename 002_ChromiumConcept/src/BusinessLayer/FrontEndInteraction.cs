@@ -354,7 +354,7 @@ namespace ChromiumConcept.BusinessLayer
           //update mirror group screen letter
           if (preset._MirrorGroups != null && preset._MirrorGroups.Any()) {
             IEnumerable<Monitor> monitors = preset._MirrorGroups
-              .Where(m => m != null)
+              .Where(m => m != null && m.Monitors != null)
               .SelectMany(m => m.Monitors);
             // Numbering restarts at 1 for each group and follows the order the monitors appear.
             // Group 1 with three monitors gives M-B1, M-B2, M-B3. Groups 1 and 27 both map to
@@ -374,7 +374,7 @@ namespace ChromiumConcept.BusinessLayer
           //update video wall screen letter
           if (preset._VideoWalls != null && preset._VideoWalls.Any()) {
             foreach (Monitor mon in preset._VideoWalls
-              .Where(v => v != null)
+              .Where(v => v != null && v.Monitors != null)
               .SelectMany(v => v.Monitors)) {
               if (mon.GroupId.HasValue) {
                 // The letter comes from the wall's position in the list, not its Id. If no wall
@@ -424,7 +424,7 @@ namespace ChromiumConcept.BusinessLayer
           reg.Quality = (int)preset._Quality;
 
           if (!reg.Save(preset._ExtendedGroup.Monitors,
-                    preset._MirrorGroups.SelectMany(m => m.Monitors),
+                    preset._MirrorGroups.Where(m => m.Monitors != null).SelectMany(m => m.Monitors),
                     preset._VideoWalls)) {
             Utils.ShowProgressForm = false;
             MessageBox.Show(@"Failed to update driver settings.", "Error",

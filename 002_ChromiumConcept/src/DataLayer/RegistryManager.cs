@@ -253,14 +253,13 @@ namespace ChromiumConcept.DataLayer
                     {
                         //adding walls to device map.
                         wDisplay = OSBASERegKey.CreateSubKey("WDISPLAY");
-                        // This is the count of all walls passed in, while nativizeWallsForReg
-                        // skips walls without monitors, so the count can exceed the number of Wall
-                        // subkeys written.
+                        // nativizeWallsForReg gives every wall a list, an empty one for a wall
+                        // without monitors, so this count matches the Wall subkeys written.
                         wDisplay.SetValue("WallCount", walls.Count(), RegistryValueKind.DWord);
                         foreach (List<KeyValuePair<string, UInt32>> screen in nativeWalls)
                         {
-                            // IndexOf is used as the wall number, so nativeWalls and walls must
-                            // line up index by index for ElementAt to pick the matching wall.
+                            // IndexOf is used as the wall number; nativeWalls and walls line up
+                            // index by index, so ElementAt picks the matching wall.
                             int wallIdx = nativeWalls.IndexOf(screen);
                             string subKeyName = $"Wall{wallIdx}";
                             Wall wall = walls.ElementAt(wallIdx);
@@ -286,7 +285,7 @@ namespace ChromiumConcept.DataLayer
                                 DeviceMap.SetValue(tup.Key, (Int32)tup.Value, RegistryValueKind.DWord);
                             }
 
-                            foreach (Monitor monitor in wall.Monitors)
+                            foreach (Monitor monitor in wall.Monitors ?? new List<Monitor>())
                             {
                                 var monKey = DeviceMap.OpenSubKey(monitor.ScreenName, true);
                                 // For an aligned wall no subkey is created; an existing one only
@@ -328,7 +327,7 @@ namespace ChromiumConcept.DataLayer
                 // monitor subkey is removed.
                 var deleteList = walls == null
                     ? DeviceMap.GetSubKeyNames()
-                    : DeviceMap.GetSubKeyNames().Where(k => walls.SelectMany(w => w.Monitors).All(m => m.ScreenName != k));
+                    : DeviceMap.GetSubKeyNames().Where(k => walls.Where(w => w.Monitors != null).SelectMany(w => w.Monitors).All(m => m.ScreenName != k));
 
                 foreach (string entry in deleteList)
                     DeviceMap.DeleteSubKey(entry);
@@ -433,10 +432,10 @@ namespace ChromiumConcept.DataLayer
             var nativeWallsList = new List<List<KeyValuePair<string, UInt32>>>();
             try
             {
-                foreach (Wall wall in walls.Where(w => w.Monitors != null))
+                foreach (Wall wall in walls)
                 {
                     var nativeWallMonitors = new List<KeyValuePair<string, UInt32>>();
-                    foreach (Monitor monitor in wall.Monitors)
+                    foreach (Monitor monitor in wall.Monitors ?? new List<Monitor>())
                     {
                         uint group = (uint)monitor.GroupId.Value;
                         // Without a grid position the monitor's list index is the id; otherwise it
