@@ -3,7 +3,9 @@ using ChromiumConcept.DataLayer;
 using ChromiumConcept.Util;
 using Microsoft.Win32;
 using Newtonsoft.Json;
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -219,6 +221,10 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void StoredPresetsComeBackAsStored()
         {
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Bravavan Technologies", "usb-wall-presets", "presets.json"));
+            Assert.Empty(JsonConvert.DeserializeObject<List<Preset>>(FrontEnd.GetStoredPresets()));
+
             var json = JsonConvert.SerializeObject(new[] { new Preset { _Title = "Lobby", _Quality = 75 } });
             FrontEnd.StorePresets(json);
             Assert.Equal(json, FrontEnd.GetStoredPresets());

@@ -42,7 +42,7 @@ namespace ChromiumConcept.Util
                 return File.ReadAllText(filename);
             }
             else
-                return @"{}";
+                return @"[]";
 
         }
 
