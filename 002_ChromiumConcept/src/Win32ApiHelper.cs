@@ -94,11 +94,11 @@ namespace ChromiumConcept
 
                     var windowsRectangle = windowsIdByScreenRectangle();
 
-                    // Keeps only modes whose id belongs to a path's source. Id 0 is excluded. This
-                    // filter does not check infoType, so a target mode with a matching id is also
-                    // read as a source mode.
+                    // Keeps only modes whose id belongs to a path's source, id 0 included, as source
+                    // ids count from zero on each adapter. This filter does not check infoType, so
+                    // a target mode with a matching id is also read as a source mode.
                     var relevantModes = displayModes.Where(d =>
-                        displayPaths.Select(p => p.sourceInfo.id).Contains(d.id) && d.id != 0);
+                        displayPaths.Select(p => p.sourceInfo.id).Contains(d.id));
                     log.InfoFormat($"{nameof(GetPositionsAndWindowsIdsByScreenNumber)}: Relevant modes count is {{0}}.", relevantModes.Count());
                     foreach (var mode in relevantModes)
                     {
@@ -114,9 +114,9 @@ namespace ChromiumConcept
                         var rectAndId = windowsRectangle.FirstOrDefault(p => p.Item1.Equals(rect));
                         if (rectAndId != null)
                         {
-                            // Add throws on a duplicate key. The catch then ends the loop and
-                            // keeps what was added so far.
-                            _positionsAndWindowsIdsByScreenNumber.Add(key, rectAndId);
+                            // A source id repeated on another adapter replaces the earlier entry,
+                            // and the loop goes on.
+                            _positionsAndWindowsIdsByScreenNumber[key] = rectAndId;
                         }
                         else
                         {
@@ -240,9 +240,8 @@ namespace ChromiumConcept
                     try
                     {
                         var os = Environment.OSVersion;
-                        // Requires NT with major >= 6 and minor >= 1. The minor check applies to
-                        // every major version, so a version such as 10.0 takes the old-OS path.
-                        if (os.Platform == PlatformID.Win32NT && os.Version.Major >= 6 && os.Version.Minor >= 1)
+                        // Requires NT 6.1 (Windows 7) or later, such as 6.2 or 10.0.
+                        if (os.Platform == PlatformID.Win32NT && (os.Version.Major > 6 || os.Version.Major == 6 && os.Version.Minor >= 1))
                         {
                             var disp = new DisplayDevInformation.DisplayDevInformation();
                             // Entries whose Device_Name does not end in '0' are kept once per
@@ -272,17 +271,17 @@ namespace ChromiumConcept
                             }
 
                             // Looks for the entry named "DISPLAY1\" and moves it to index 0 so
-                            // that it gets id 1. The entry it replaces goes to index 1, and the
-                            // entry that was at index 1 is overwritten.
+                            // that it gets id 1. The entry it replaces takes its place.
                             var regularMonitor = _monitorsInfo.FirstOrDefault(m => m.Device_Name.Substring(m.Device_Name.IndexOf("DISPLAY") + "DISPLAY".Length, 2) == "1\\");
-                            // With no "DISPLAY1\" entry, regularMonitor is the default value and
-                            // reading its Device_Name throws. The catch then leaves monitorsInfo
-                            // empty, and callers use the positional ids.
+                            // With no "DISPLAY1\" entry, regularMonitor is the default value, which
+                            // is not in the list, so the swap throws. The catch then leaves
+                            // monitorsInfo empty, and callers use the positional ids.
                             if (_monitorsInfo.First().Device_Name != regularMonitor.Device_Name)
                             {
                                 var firstMonitor = _monitorsInfo.First();
+                                var regularIndex = _monitorsInfo.IndexOf(regularMonitor);
                                 _monitorsInfo[0] = regularMonitor;
-                                _monitorsInfo[1] = firstMonitor;
+                                _monitorsInfo[regularIndex] = firstMonitor;
                             }
                         }
                         else

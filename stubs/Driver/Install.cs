@@ -2,11 +2,12 @@
  * STAND-IN for the USB display driver and its installer: writes what they and Windows leave in
  * the registry for the screens the X display has (the same list as Screen.AllScreens):
  *   HKLM\SOFTWARE\OSBASE\iDisplay          Quality (90) and DeviceMap, one value per screen named
- *                                           by its DeviceName, valued with its source id n
+ *                                           by its DeviceName, valued with its source id n - 1
  *   HKLM\SYSTEM\CurrentControlSet\Enum\DISPLAY\UWMnnnn\1&0&UIDn
  *                                           Driver, HardwareID and Device Parameters\EDID
- * Values the program has already written (an applied layout) are kept. The Driver value matches
- * the DeviceID that the user32 stand-in reports for monitor n.
+ * Mirror and wall values the program has written (an applied layout) are kept; a plain extended
+ * monitor (a value below 16) gets its source id back, as the driver gives it when it starts. The
+ * Driver value matches the DeviceID that the user32 stand-in reports for monitor n.
  */
 using Microsoft.Win32;
 using System;
@@ -25,8 +26,9 @@ static class Install
                 iDisplay.SetValue("Quality", 90, RegistryValueKind.DWord);
             for (int n = 1; n <= screens.Length; n++)
             {
-                if (deviceMap.GetValue(screens[n - 1].DeviceName) == null)
-                    deviceMap.SetValue(screens[n - 1].DeviceName, n, RegistryValueKind.DWord);
+                var value = deviceMap.GetValue(screens[n - 1].DeviceName);
+                if (value == null || (uint)(int)value < 16)
+                    deviceMap.SetValue(screens[n - 1].DeviceName, n - 1, RegistryValueKind.DWord);
             }
         }
 
@@ -41,7 +43,7 @@ static class Install
                 var bounds = screens[n - 1].Bounds;
                 parameters.SetValue("EDID", Edid($"UW {bounds.Width}x{bounds.Height}", $"UW-SN-{n:D4}"), RegistryValueKind.Binary);
             }
-            Console.WriteLine($"{screens[n - 1].DeviceName}: source id {n}, monitor {id}");
+            Console.WriteLine($"{screens[n - 1].DeviceName}: source id {n - 1}, monitor {id}");
         }
     }
 

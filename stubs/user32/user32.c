@@ -7,7 +7,8 @@
  * Screen.AllScreens gives). Screen n (1-based) is the adapter \\.\DISPLAYn with one attached
  * monitor whose DeviceID is MONITOR\UWMnnnn\{4d36e96e-e325-11ce-bfc1-08002be10318}\nnnn (n in
  * four digits; the driver stand-in writes the last two parts as that monitor's Driver value),
- * one active path whose source id is n and one source mode with the screen's position and size.
+ * one active path whose source id is n - 1 (Windows counts source ids from zero on an adapter, and
+ * all screens are on one here) and one source mode with the screen's position and size.
  */
 #include <stdio.h>
 #include <string.h>
@@ -177,7 +178,7 @@ int QueryDisplayConfig(uint32_t flags, uint32_t *numPaths, DISPLAYCONFIG_PATH_IN
 
     for (int i = 0; i < count; i++) {
         memset(&paths[i], 0, sizeof paths[i]);
-        paths[i].sourceInfo.id = i + 1;
+        paths[i].sourceInfo.id = i;
         paths[i].sourceInfo.modeInfoIdx = i;
         paths[i].sourceInfo.statusFlags = DISPLAYCONFIG_SOURCE_IN_USE;
         paths[i].targetInfo.id = i + 1;
@@ -188,7 +189,7 @@ int QueryDisplayConfig(uint32_t flags, uint32_t *numPaths, DISPLAYCONFIG_PATH_IN
 
         memset(&modes[i], 0, sizeof modes[i]);
         modes[i].infoType = DISPLAYCONFIG_MODE_INFO_TYPE_SOURCE;
-        modes[i].id = i + 1;
+        modes[i].id = i;
         modes[i].modeInfo.sourceMode.width = heads[i].width;
         modes[i].modeInfo.sourceMode.height = heads[i].height;
         modes[i].modeInfo.sourceMode.pixelFormat = DISPLAYCONFIG_PIXELFORMAT_32BPP;

@@ -54,7 +54,7 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void TrialLastsOneMonthThenOnlyTheLicenseViewOpens()
         {
-            InstallDriver(1, 2);
+            InstallDriver(0, 1);
             SetTrialStart(DateTime.Now.AddMonths(-1).AddMinutes(1));
             Assert.Equal("1", FrontEnd.GetLicenseStatus());
 

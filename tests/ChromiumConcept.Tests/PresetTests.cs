@@ -35,12 +35,12 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void CurrentPresetReadsExtendedAndMirrorMonitors()
         {
-            InstallDriver(1, 0x40000003);
+            InstallDriver(0, 0x40000003);
 
             var preset = Current();
             var extended = Assert.Single(preset._ExtendedGroup.Monitors);
             Assert.Equal(Utils.ScreensList[1], extended.ScreenName);
-            Assert.Equal("1", extended.IdMappingValue);
+            Assert.Equal("0", extended.IdMappingValue);
             Assert.Equal("1", extended.DisplayText);
             var mirror = Assert.Single(preset._MirrorGroups);
             Assert.Equal(3, mirror.Id);
@@ -51,7 +51,7 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void ApplyingAMirrorGroupWritesTheDriverAndReadsBack()
         {
-            InstallDriver(1, 2);
+            InstallDriver(0, 1);
             var preset = Current();
             var monitors = preset._ExtendedGroup.Monitors;
             monitors.ForEach(m => { m.GroupId = 1; m.FunctionType = FunctionType.mDisplay; });
@@ -76,7 +76,7 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void WallValuesEncodeIdGroupRotationRowAndColumnAndReadBack()
         {
-            InstallDriver(1, 2);
+            InstallDriver(0, 1);
             var preset = Current();
             var first = preset._ExtendedGroup.Monitors[0];
             var second = preset._ExtendedGroup.Monitors[1];
@@ -118,7 +118,7 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void SaveRemovesStaleValuesAndMonitorSubkeys()
         {
-            using (var deviceMap = InstallDriver(1, 2))
+            using (var deviceMap = InstallDriver(0, 1))
             {
                 deviceMap.SetValue("Unplugged", 7);
                 deviceMap.CreateSubKey(Utils.ScreensList[2]).SetValue("OriginX", 10);
@@ -142,7 +142,7 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void SaveKeepsWallNumbersWhenAWallHasNoMonitorList()
         {
-            using (var deviceMap = InstallDriver(1, 2))
+            using (var deviceMap = InstallDriver(0, 1))
                 deviceMap.CreateSubKey(Utils.ScreensList[1]).SetValue("OriginX", 10);
             var walls = new List<Wall>
             {
@@ -163,7 +163,7 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void WallPropertiesOfAMissingWallKeyAreZero()
         {
-            InstallDriver(1, 2);
+            InstallDriver(0, 1);
             using (var wDisplay = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\OSBASE\WDISPLAY"))
             {
                 wDisplay.SetValue("WallCount", 2, RegistryValueKind.DWord);
@@ -181,6 +181,7 @@ namespace ChromiumConcept.Tests
         public void IdentifyReportsAMonitorWithNoPosition()
         {
             var preset = new Preset();
+            preset._ExtendedGroup.Monitors.Add(new Monitor { ScreenName = Utils.ScreensList[1], IdMappingValue = "0" });
             preset._ExtendedGroup.Monitors.Add(new Monitor { ScreenName = "Unplugged", IdMappingValue = "9" });
 
             FrontEnd.IdentifyMonitors(JsonConvert.SerializeObject(preset));
@@ -191,7 +192,7 @@ namespace ChromiumConcept.Tests
         [Fact]
         public void OkAppliesThenClosesTheMainWindow()
         {
-            InstallDriver(1, 2);
+            InstallDriver(0, 1);
             var form = new Form();
             form.Show();
             Utils.MainForm = form;
