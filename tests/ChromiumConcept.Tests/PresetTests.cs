@@ -65,6 +65,9 @@ namespace ChromiumConcept.Tests
             var deviceMap = osbase.OpenSubKey(@"iDisplay\DeviceMap");
             Assert.All(Utils.ScreensList.Values, s => Assert.Equal(Utils.SetMirrorGroupNumberFormat(1), deviceMap.GetValue(s)));
             Assert.Equal(1, osbase.OpenSubKey("MDISPLAY").GetValue("ScreenCount"));
+            Assert.Equal(1, new RegistryManager().GetRegScreenCount());
+            Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OSBASE\MDISPLAY", true).SetValue("ScreenCount", 12, RegistryValueKind.DWord);
+            Assert.Equal(12, new RegistryManager().GetRegScreenCount());
 
             var back = Current();
             Assert.Empty(back._ExtendedGroup.Monitors);

@@ -410,8 +410,7 @@ namespace ChromiumConcept.DataLayer
         }
 
         /// <summary>
-        /// Reads ScreenCount only when mDisplay is not yet open; once it is open this returns 0
-        /// without reading.
+        /// Reads ScreenCount, opening mDisplay first when it is not yet open.
         /// </summary>
         public int GetRegScreenCount()
         {
@@ -419,10 +418,10 @@ namespace ChromiumConcept.DataLayer
             if (mDisplay == null)
             {
                 mDisplay = OSBASERegKey.CreateSubKey("MDISPLAY", RegistryKeyPermissionCheck.ReadWriteSubTree);
-                // Parsed as decimal here, unlike GetWdisplayProperties, which parses the same kind
-                // of text as hex.
-                int.TryParse(Utils.DwordToString(mDisplay, "ScreenCount"), out ret);
             }
+
+            // Parsed as hex, as in GetWdisplayProperties, because DwordToString gives hex digits.
+            int.TryParse(Utils.DwordToString(mDisplay, "ScreenCount"), NumberStyles.HexNumber, null, out ret);
 
             return ret;
         }
