@@ -6,7 +6,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ChromiumConcept.Tests
@@ -86,6 +88,19 @@ namespace ChromiumConcept.Tests
             FrontEnd.SendLicense(Request);
             Assert.Equal("window.errorWithLinkAlert()", WaitForScript("window.error"));
             Assert.True(File.Exists(ZipPath));
+
+            // Cancelling the folder dialog saves nothing and leaves the zip in place.
+            var saved = Task.Run(() => FrontEnd.OnOKErrorLinkClicked());
+            Form dialog = null;
+            for (var i = 0; i < 100 && dialog == null; i++)
+            {
+                Thread.Sleep(100);
+                dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.IsHandleCreated);
+            }
+            dialog.Invoke((Action)dialog.Close);
+            Assert.Equal("", saved.Result);
+            Assert.True(File.Exists(ZipPath));
+            Assert.False(File.Exists("usbwall_license.zip"));
         }
     }
 }

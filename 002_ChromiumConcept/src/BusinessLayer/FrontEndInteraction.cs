@@ -83,8 +83,8 @@ namespace ChromiumConcept.BusinessLayer
       string selectedPath = "";
 
       // FolderBrowserDialog needs an STA thread, so it runs on its own thread and Join blocks
-      // until it closes. On cancel, selectedPath stays empty, so targetPath becomes the bare file
-      // name relative to the current directory.
+      // until it closes. On cancel, selectedPath stays empty, and the zip stays where it is.
+      // An empty path tells the page that nothing was saved.
       Thread ImgThread = new Thread(new ThreadStart(() => {
         FolderBrowserDialog fd = new FolderBrowserDialog();
         fd.RootFolder = Environment.SpecialFolder.MyComputer;
@@ -98,6 +98,9 @@ namespace ChromiumConcept.BusinessLayer
       ImgThread.SetApartmentState(ApartmentState.STA);
       ImgThread.Start();
       ImgThread.Join();
+      if (string.IsNullOrEmpty(selectedPath)) {
+        return string.Empty;
+      }
       
       var zipPath = Path.Combine(Path.GetTempPath(), "eldeLinZip.zip");
       var targetPath = Path.Combine(selectedPath, "usbwall_license.zip");
@@ -111,6 +114,7 @@ namespace ChromiumConcept.BusinessLayer
         }
       } catch (Exception ex) {
         log.Error(ex);
+        return string.Empty;
       }
       return targetPath;
     }
