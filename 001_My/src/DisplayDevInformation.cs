@@ -82,7 +82,9 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
             Microsoft.VisualBasic.Collection Collect_Info = new Microsoft.VisualBasic.Collection();
 
             // subkeys_enum
-            Device_Enum = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY").GetSubKeyNames();
+            DisplayRegistry = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY");
+            Device_Enum = DisplayRegistry.GetSubKeyNames();
+            DisplayRegistry.Close();
 
             // break only leaves the inner loop, so later groups are still scanned and a later
             // match would overwrite the fields already set.

@@ -795,8 +795,8 @@ namespace ChromiumConcept.BusinessLayer
         //trim browser path
         if (key != null) {
           // Reads the key's default value, lowercased with quotes removed. A missing value throws
-          // and the catch returns an empty string. For example, c:\apps\browser.exe -- %1 becomes
-          // c:\apps\browser.exe.
+          // and the catch closes the key and returns an empty string. For example,
+          // c:\apps\browser.exe -- %1 becomes c:\apps\browser.exe.
           browserPath = key.GetValue(null).ToString().ToLower().Replace("\"", "");
           if (!browserPath.EndsWith("exe"))
             //get rid of everything after the ".exe"
@@ -805,6 +805,7 @@ namespace ChromiumConcept.BusinessLayer
           key.Close();
         }
       } catch {
+        key?.Close();
         return string.Empty;
       }
       return browserPath;

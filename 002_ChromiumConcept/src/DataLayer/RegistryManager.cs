@@ -182,6 +182,9 @@ namespace ChromiumConcept.DataLayer
 
                 subPropsDict.Add("BezelHeight", bezelHeight);
 
+                if (subkey != null)
+                    subkey.Close();
+
                 wallProperties.Add(subPropsDict);
             }
 
@@ -234,6 +237,7 @@ namespace ChromiumConcept.DataLayer
             {
                 if (mMonitors != null && mMonitors.Any())
                 {
+                    mDisplay?.Close();
                     mDisplay = OSBASERegKey.CreateSubKey("MDISPLAY");
                     // ScreenCount is the number of distinct mirror groups, not of monitors; for
                     // example 4 monitors in groups 1,1,2,2 give 2.
@@ -252,6 +256,7 @@ namespace ChromiumConcept.DataLayer
                     if (nativeWalls != null)
                     {
                         //adding walls to device map.
+                        wDisplay?.Close();
                         wDisplay = OSBASERegKey.CreateSubKey("WDISPLAY");
                         // nativizeWallsForReg gives every wall a list, an empty one for a wall
                         // without monitors, so this count matches the Wall subkeys written.
@@ -279,6 +284,7 @@ namespace ChromiumConcept.DataLayer
                             subKey.SetValue("BezelHeight", wall.BeselCorrectionH, RegistryValueKind.DWord);
                             subKey.SetValue("WallWidth", wall.WallWidth, RegistryValueKind.DWord);
                             subKey.SetValue("WallHeight", wall.WallHeight, RegistryValueKind.DWord);
+                            subKey.Close();
 
                             foreach (var tup in (nativeWalls).ElementAt(wallIdx))
                             {

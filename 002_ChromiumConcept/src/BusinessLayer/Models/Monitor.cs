@@ -95,9 +95,9 @@ namespace ChromiumConcept.BusinessLayer.Models
         /// </summary>
         public Monitor(string Id = null)
         {
-            // A passed Id is kept as given, even an empty string. Otherwise a number from 0 to 999
-            // is drawn as text, and nothing here checks it against other monitors' ids.
-            this.Id = Id ?? _random.Next(1000).ToString();
+            // A passed Id is kept as given, even an empty string. Otherwise a non-negative int is
+            // drawn as text, so two monitors are very unlikely to share it.
+            this.Id = Id ?? _random.Next().ToString();
         }
     }
 }
