@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -90,14 +89,14 @@ namespace ChromiumConcept.Tests
             Assert.True(File.Exists(ZipPath));
 
             // Cancelling the folder dialog saves nothing and leaves the zip in place.
+            var before = Application.OpenForms.Cast<Form>().ToList();
             var saved = Task.Run(() => FrontEnd.OnOKErrorLinkClicked());
-            Form dialog = null;
-            for (var i = 0; i < 100 && dialog == null; i++)
+            for (var i = 0; i < 100 && !saved.Wait(100); i++)
             {
-                Thread.Sleep(100);
-                dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.IsHandleCreated);
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.IsHandleCreated && f.Visible);
+                dialog?.Invoke((Action)dialog.Close);
             }
-            dialog.Invoke((Action)dialog.Close);
+            Assert.True(saved.IsCompleted);
             Assert.Equal("", saved.Result);
             Assert.True(File.Exists(ZipPath));
             Assert.False(File.Exists("usbwall_license.zip"));
