@@ -14,9 +14,9 @@ fi
 export PATH="$here/stubs/bin:$PATH" LD_LIBRARY_PATH="$here/stubs/user32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 mono "$here/stubs/Driver/bin/Release/net48/Driver.exe" >&2
 if [ "${1:-}" = example ]; then
-  exec mono "$here/001_My/example/bin/Release/net48/Example.exe"
+  exec mono "$here/DisplayDevInformation.Example/bin/Release/net48/Example.exe"
 fi
-app="$here/002_ChromiumConcept/src/bin/Release/net48/ChromiumConcept.exe"
+app="$here/ChromiumConcept/bin/Release/net48/ChromiumConcept.exe"
 port=$(sed -n 's/.*<network .*port="\([0-9]*\)".*/\1/p' "$app.config")
 /usr/bin/python3 -m aiosmtpd -n -l "localhost:$port" -c aiosmtpd.handlers.Mailbox "${MAILDIR:-/tmp/usbwall-mail}" &
 smtp=$!
