@@ -8,7 +8,9 @@
  * refreshed afterwards.
  */
 using Microsoft.VisualBasic.CompilerServices;
-using Microsoft.VisualBasic;namespace DisplayDevInformation
+using Microsoft.VisualBasic;
+
+namespace DisplayDevInformation
 {
     public class DisplayDevInformation
     {
@@ -44,13 +46,11 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
             The_Monitors = new System.Collections.Generic.List<MONITOR_INFORMATION>();
 
             // // now, generate collection of display monitors collection (only the active ones)
-            DISPLAY_DEVICE DD;
             MONITOR_INFORMATION MONIT_info;
 
             // fills Monitors() array with structure
-            foreach (DISPLAY_DEVICE DD_loopVariable in DDI.ActiveMonitors)
+            foreach (DISPLAY_DEVICE DD in DDI.ActiveMonitors)
             {
-                DD = (DISPLAY_DEVICE)DD_loopVariable;
                 // Each call rescans the whole Enum\DISPLAY tree, so the cost grows with monitors
                 // times registry instances.
                 MONIT_info = Collect_Information_From_DeviceID(DD);
@@ -88,12 +88,12 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
 
             // break only leaves the inner loop, so later groups are still scanned and a later
             // match would overwrite the fields already set.
-            for (K = 0; K < Device_Enum.Length; K = checked(K + 1))
+            for (K = 0; K < Device_Enum.Length; K++)
             {
                 // // second level subkeys_enum
                 DisplayRegistry = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\DISPLAY\\" + Device_Enum[K]);
                 Device_Key_Enum = DisplayRegistry.GetSubKeyNames();
-                for (int J = 0; J < Device_Key_Enum.Length; J = checked(J + 1))
+                for (int J = 0; J < Device_Key_Enum.Length; J++)
                 {
                     // // compare last sub-key, MAYBE
                     // // check, if this is is the same (driver) key (with the same Device_ID)
@@ -145,7 +145,7 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
             string result = "";
             int foundbackslash = 0;
             int i;
-            for (i = theFullKey.Length; i >= 1; i = checked(i + -1))
+            for (i = theFullKey.Length; i >= 1; i--)
             {
                 if (Operators.CompareString(Strings.Mid(theFullKey, i, 1), @"\", false) != 0)
                 {
@@ -160,7 +160,7 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
                         break;
                     }
                     result = @"\" + result;
-                    foundbackslash = checked(foundbackslash + 1);
+                    foundbackslash++;
                 }
             }
             return result;
@@ -196,13 +196,13 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
                     // serial search tries slots 3 and 4.
                     int Finde_Index = 1;
                     // // search through 4 possible locations for some. Overrides Serial info if missing
-                    for (; Finde_Index <= 4 & Operators.CompareString(Model_Name, "", false) == 0; Finde_Index = checked(Finde_Index + 1))
+                    for (; Finde_Index <= 4 & Operators.CompareString(Model_Name, "", false) == 0; Finde_Index++)
                     {
                         Model_Name = Get_EDID_ASCII_Descriptor(ref EDID_BYTE_ARRAY, ref Descriptor_HDR, Finde_Index);
                     }
 
                     // // search through 4 possible locations. Overrides Model Name if missing
-                    for (; Finde_Index <= 4 & Operators.CompareString(Monitor_Serial_Number, "", false) == 0; Finde_Index = checked(Finde_Index + 1))
+                    for (; Finde_Index <= 4 & Operators.CompareString(Monitor_Serial_Number, "", false) == 0; Finde_Index++)
                     {
                         Monitor_Serial_Number = Get_EDID_ASCII_Descriptor(ref EDID_BYTE_ARRAY, ref Descriptor_HDR, Finde_Index);
                     }
@@ -223,7 +223,7 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
             // ASCII decoding turns each byte into exactly one character, so the byte offsets used
             // below also index this string.
             string EDID_Data_ASCII = System.Text.Encoding.ASCII.GetString(EDID_BYTE_ARRAY);
-            byte[] Lookup_Header = new byte[(18 + 1)];
+            byte[] Lookup_Header = new byte[19];
             string Return_Data = "";
 
             int L_Index;
@@ -242,16 +242,16 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
 
             // Each pass copies the 18 bytes of one slot into Lookup_Header and looks for the
             // header pattern in them.
-            for (int i = L_Index; i <= U_Index; i = checked(i + 1))
+            for (int i = L_Index; i <= U_Index; i++)
             {
                 // // obtain the header sub-set array within the range (pattern)
-                System.Array.Copy(EDID_BYTE_ARRAY, Viable_Descriptor_Starts[checked(i - 1)], Lookup_Header, 0, (18 + 1 - 1));
+                System.Array.Copy(EDID_BYTE_ARRAY, Viable_Descriptor_Starts[i - 1], Lookup_Header, 0, 18);
 
                 // // searches the declared header, within the header array sub-set
                 if (SearchArrayForAPatternArray(Lookup_Header, Header) > -1)
                 {
                     // // get the text info and also splits it so, no end-of-row characters are included in the information
-                    Return_Data = EDID_Data_ASCII.Substring(checked(Viable_Descriptor_Starts[i - 1] + Header.Length), checked(18 - Header.Length));
+                    Return_Data = EDID_Data_ASCII.Substring(Viable_Descriptor_Starts[i - 1] + Header.Length, 18 - Header.Length);
                     // Text is read from the byte after the header to the end of the slot: for slot
                     // 2 that is offset 72 + 5 = 77 for 13 characters. Cutting at the first newline
                     // drops the padding that follows it.
@@ -279,22 +279,22 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
             byte LastPatternArrayChar;
             int i;
             // Bytes that do not occur in the pattern get the full pattern length as their shift.
-            for (i = 0; i <= checked(charMap.Length - 1); i = checked(i + 1))
+            for (i = 0; i < charMap.Length; i++)
             {
                 charMap[i] = PatternArray.Length;
             }
 
             // Each pattern byte's shift is its distance from the end; later positions overwrite
             // earlier ones, so for {0,0,0,252,0} byte 252 gets 1 and byte 0 gets 0.
-            for (i = 0; i <= checked(PatternArray.Length - 1); i = checked(i + 1))
+            for (i = 0; i < PatternArray.Length; i++)
             {
-                charMap[PatternArray[i]] = checked(PatternArray.Length - i - 1);
+                charMap[PatternArray[i]] = PatternArray.Length - i - 1;
             }
 
             // Scanning starts where the pattern's last byte would sit if the match began at index
             // 0.
-            ArrayIndex = checked((int)PatternArray.LongLength - 1);
-            LastPatternArrayChar = PatternArray[checked(PatternArray.Length - 1)];
+            ArrayIndex = PatternArray.Length - 1;
+            LastPatternArrayChar = PatternArray[PatternArray.Length - 1];
 
             while (ArrayIndex < MainArray.Length)
             {
@@ -307,11 +307,11 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
                     bool FoundMatch = true;
                     // // works inverse, because it's last entry of array is first found (lowest value)
                     // // search through all indexed number to find the entire declared Array pattern
-                    for (int Search_Index = checked((int)PatternArray.LongLength - 2); Search_Index >= 0; Search_Index = checked(Search_Index + -1))
+                    for (int Search_Index = PatternArray.Length - 2; Search_Index >= 0; Search_Index--)
                     {
                         // Compares the remaining pattern bytes from right to left against the
                         // bytes just before the scan position.
-                        if (MainArray[checked(ArrayIndex - (int)PatternArray.LongLength + Search_Index + 1)] != PatternArray[Search_Index])
+                        if (MainArray[ArrayIndex - PatternArray.Length + Search_Index + 1] != PatternArray[Search_Index])
                         {
                             FoundMatch = false;
                             break;
@@ -320,17 +320,17 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
                     if (FoundMatch)
                     {
                         // Converts the end position of the match back into its start index.
-                        return checked(ArrayIndex - (int)PatternArray.LongLength + 1);
+                        return ArrayIndex - PatternArray.Length + 1;
                     }
                     else
                     {
                         // After a partial match the scan moves forward by only one byte.
-                        ArrayIndex = checked(ArrayIndex + 1);
+                        ArrayIndex++;
                     }
                 }
                 else
                 {
-                    ArrayIndex = checked((int)(ArrayIndex + charMap[CurrentCheckedChar]));
+                    ArrayIndex += charMap[CurrentCheckedChar];
                 }                
             }
             return -1;
@@ -384,15 +384,13 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
                     if (result)
                     {
                         ActiveDevices.Add(DD);
-                        id = checked(id + 1);
+                        id++;
                     }
                 } while (result);
 
                 // loop for each graphic card and get all monitor that were found on them
-                DISPLAY_DEVICE Device;
-                foreach (DISPLAY_DEVICE Device_loopVariable in ActiveDevices)
+                foreach (DISPLAY_DEVICE Device in ActiveDevices)
                 {
-                    Device = (DISPLAY_DEVICE)Device_loopVariable;
                     id = 0;
                     do
                     {
@@ -403,7 +401,7 @@ using Microsoft.VisualBasic;namespace DisplayDevInformation
                         if (result)
                         {
                             ActiveMonitors.Add(DD);
-                            id = checked(id + 1);
+                            id++;
                         }
                     } while (result);
                 }
