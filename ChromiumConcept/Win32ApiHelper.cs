@@ -153,10 +153,10 @@ namespace ChromiumConcept
             if (_rectangleByWindowsId == null || !_rectangleByWindowsId.Any())
             {
                 log.Info($"Starting init. of {nameof(windowsIdByScreenRectangle)}");
-                var windowsRRByScreenRectangle = new List<Tuple<Rectangle, int>>();
+                var rectanglesAndIds = new List<Tuple<Rectangle, int>>();
 
                 var screens = Screen.AllScreens;
-                for (var x = 0; x < screens.Count(); x++)
+                for (var x = 0; x < screens.Length; x++)
                 {
                     var id = 0;
                     // With no monitor data (old OS or a failed read), ids fall back to the
@@ -177,16 +177,16 @@ namespace ChromiumConcept
                         }
                         else
                         {
-                            var securityCharPosition = 0;
+                            var nameLength = 0;
 
                             // Cuts DeviceName at the first space or NUL, so any padding after the
                             // name is dropped before matching.
-                            while (securityCharPosition < screens[x].DeviceName.Length && screens[x].DeviceName[securityCharPosition] != ' ' && screens[x].DeviceName[securityCharPosition] != '\0')
-                                ++securityCharPosition;
+                            while (nameLength < screens[x].DeviceName.Length && screens[x].DeviceName[nameLength] != ' ' && screens[x].DeviceName[nameLength] != '\0')
+                                ++nameLength;
 
                             // The trailing backslash keeps a name such as "\\.\DISPLAY1" from also
                             // matching "\\.\DISPLAY10\..." in Device_Name.
-                            string deviceName = $"{screens[x].DeviceName.Substring(0, securityCharPosition)}\\";
+                            string deviceName = $"{screens[x].DeviceName.Substring(0, nameLength)}\\";
                             if (!monitorsInfo.Any(m => m.Device_Name.Contains(deviceName)))
                             {
                                 var monitorsInfoStr = string.Join(
@@ -203,15 +203,15 @@ namespace ChromiumConcept
                             // When several entries contain the name, the last one wins; the id is
                             // its 1-based index in the sorted monitorsInfo list, e.g. the third
                             // entry gives id 3.
-                            var hardwareId = monitorsInfo.LastOrDefault(m => m.Device_Name.Contains(deviceName));
-                            id = monitorsInfo.ToList().IndexOf(hardwareId) + 1;
+                            var matchingMonitor = monitorsInfo.LastOrDefault(m => m.Device_Name.Contains(deviceName));
+                            id = monitorsInfo.IndexOf(matchingMonitor) + 1;
                         }
                     }
 
-                    windowsRRByScreenRectangle.Add(new Tuple<Rectangle, int>(screens[x].Bounds, id));
+                    rectanglesAndIds.Add(new Tuple<Rectangle, int>(screens[x].Bounds, id));
                 }
 
-                _rectangleByWindowsId = windowsRRByScreenRectangle;
+                _rectangleByWindowsId = rectanglesAndIds;
                 log.InfoFormat($"Init. of {nameof(windowsIdByScreenRectangle)} finished. Returning {{0}} items: {{1}}", _rectangleByWindowsId.Count, string.Join(",", _rectangleByWindowsId.Select(w => w.Item2)));
             }
 

@@ -23,7 +23,6 @@ namespace ChromiumConcept.BusinessLayer
 {
   public class FrontEndInteraction {
     private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-    private static Random _random = new Random();
 
     private ChromiumWebBrowser _browser;
 
@@ -85,7 +84,7 @@ namespace ChromiumConcept.BusinessLayer
       // FolderBrowserDialog needs an STA thread, so it runs on its own thread and Join blocks
       // until it closes. On cancel, selectedPath stays empty, and the zip stays where it is.
       // An empty path tells the page that nothing was saved.
-      Thread ImgThread = new Thread(new ThreadStart(() => {
+      Thread dialogThread = new Thread(new ThreadStart(() => {
         FolderBrowserDialog fd = new FolderBrowserDialog();
         fd.RootFolder = Environment.SpecialFolder.MyComputer;
         // To allow users to create a folder
@@ -95,9 +94,9 @@ namespace ChromiumConcept.BusinessLayer
         }
         selectedPath = fd.SelectedPath;
       }));
-      ImgThread.SetApartmentState(ApartmentState.STA);
-      ImgThread.Start();
-      ImgThread.Join();
+      dialogThread.SetApartmentState(ApartmentState.STA);
+      dialogThread.Start();
+      dialogThread.Join();
       if (string.IsNullOrEmpty(selectedPath)) {
         return string.Empty;
       }
@@ -211,7 +210,7 @@ namespace ChromiumConcept.BusinessLayer
       using (ZipFile zip = new ZipFile()) {
         // false and "" add the files without their directory paths, at the zip root.
         zip.AddFiles(paths, false, "");
-        zip.Save(String.Format(@"{0}", zipPath));
+        zip.Save(zipPath);
       }
 
       Utils.SendEmail(cp, zipPath, this);
@@ -342,9 +341,7 @@ namespace ChromiumConcept.BusinessLayer
               // monitorsData, so it can be looked up there.
               var value = reg.DeviceMap.GetValue(mon.ScreenName);
               if (value != null) {
-                var val = Convert.ToInt64(value);
-                string strVal = val.ToString();
-                mon.IdMappingValue = strVal;
+                mon.IdMappingValue = Convert.ToInt64(value).ToString();
               }
               if (Utils.ScreensList.Any(s => s.Value == mon.ScreenName)) {
                 mon.Id = Utils.ScreensList.First(s => s.Value == mon.ScreenName).Key.ToString();
@@ -446,11 +443,11 @@ namespace ChromiumConcept.BusinessLayer
         // The page expects at least one mirror group and one video wall, so empty placeholders
         // with Id 0 are added before the preset is sent back.
         if (preset._MirrorGroups == null || !preset._MirrorGroups.Any()) {
-          preset._MirrorGroups = new List<Wall>() { { new Wall() { Id = 0, Monitors = new List<Monitor>() } } };
+          preset._MirrorGroups = new List<Wall>() { new Wall() { Id = 0, Monitors = new List<Monitor>() } };
         }
 
         if (preset._VideoWalls == null || !preset._VideoWalls.Any()) {
-          preset._VideoWalls = new List<Wall>() { { new Wall() { Id = 0, Monitors = new List<Monitor>(), IsAligned = true } } };
+          preset._VideoWalls = new List<Wall>() { new Wall() { Id = 0, Monitors = new List<Monitor>(), IsAligned = true } };
         }
 
         // Cached positions are cleared so finalizeApply reads the layout produced by the restart.
@@ -756,12 +753,12 @@ namespace ChromiumConcept.BusinessLayer
           } else {
             // Each overlay runs ShowDialog on its own thread so all monitors show their overlay at
             // once without blocking this call.
-            var monTemp = new Thread(new ThreadStart(() => {
+            var overlayThread = new Thread(new ThreadStart(() => {
               Splash spl = new Splash(mon.ScreenName, positionsDictionary[scrNum].Item2.ToString(),
                 positionsDictionary[scrNum].Item1);
               spl.ShowDialog();
             }));
-            listMon.Add(new Tuple<string, Thread>(mon.ScreenName, monTemp));
+            listMon.Add(new Tuple<string, Thread>(mon.ScreenName, overlayThread));
           }
         } else {
           Thread.Sleep(100);

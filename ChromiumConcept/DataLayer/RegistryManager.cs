@@ -54,17 +54,14 @@ namespace ChromiumConcept.DataLayer
             // construction fails instead of producing a half-usable manager.
             if (OSBASERegKey == null)
             {
-                Exception ex = new Exception();
-                throw (Exception)Activator.CreateInstance(ex.GetType(),
-                    @"No active devices were found. Please connect a supported device and run the application again", ex);
+                throw new Exception(
+                    "No active devices were found. Please connect a supported device and run the application again");
             }
 
             iDisplay = OSBASERegKey.OpenSubKey("iDisplay", true);
             if (iDisplay == null)
             {
-                Exception ex = new Exception();
-                throw (Exception)Activator.CreateInstance(ex.GetType(),
-                    ($@"iDisplay registry key is does not exist"), ex);
+                throw new Exception("iDisplay registry key is does not exist");
             }
 
             // Defaults to 90 when the value is absent; Save always writes it back, so the default
@@ -74,9 +71,7 @@ namespace ChromiumConcept.DataLayer
             DeviceMap = iDisplay.OpenSubKey("DeviceMap", true);
             if (DeviceMap == null)
             {
-                Exception ex = new Exception();
-                throw (Exception)Activator.CreateInstance(ex.GetType(),
-                    ($@"DeviceMap registry key is does not exist"), ex);
+                throw new Exception("DeviceMap registry key is does not exist");
             }
 
             // Either key may be absent; the flags record that and are not an error.
@@ -200,7 +195,7 @@ namespace ChromiumConcept.DataLayer
         /// <returns>A boolean value indicating if settings were applied successfully, or not.</returns>
         public bool Save(IEnumerable<Monitor> iMonitors, IEnumerable<Monitor> mMonitors, List<Wall> walls)
         {
-            log.Info($"Save called.");
+            log.Info("Save called.");
 
             iDisplay.SetValue("Quality", Quality);
 
@@ -261,11 +256,11 @@ namespace ChromiumConcept.DataLayer
                         // nativizeWallsForReg gives every wall a list, an empty one for a wall
                         // without monitors, so this count matches the Wall subkeys written.
                         wDisplay.SetValue("WallCount", walls.Count(), RegistryValueKind.DWord);
-                        foreach (List<KeyValuePair<string, UInt32>> screen in nativeWalls)
+                        foreach (List<KeyValuePair<string, UInt32>> nativeWall in nativeWalls)
                         {
                             // IndexOf is used as the wall number; nativeWalls and walls line up
                             // index by index, so ElementAt picks the matching wall.
-                            int wallIdx = nativeWalls.IndexOf(screen);
+                            int wallIdx = nativeWalls.IndexOf(nativeWall);
                             string subKeyName = $"Wall{wallIdx}";
                             Wall wall = walls.ElementAt(wallIdx);
 
@@ -286,7 +281,7 @@ namespace ChromiumConcept.DataLayer
                             subKey.SetValue("WallHeight", wall.WallHeight, RegistryValueKind.DWord);
                             subKey.Close();
 
-                            foreach (var tup in (nativeWalls).ElementAt(wallIdx))
+                            foreach (var tup in nativeWall)
                             {
                                 DeviceMap.SetValue(tup.Key, (Int32)tup.Value, RegistryValueKind.DWord);
                             }
@@ -410,7 +405,7 @@ namespace ChromiumConcept.DataLayer
 
             #endregion 3. Apply removes
 
-            log.Info($"Save finished.");
+            log.Info("Save finished.");
 
             return true;
         }

@@ -25,8 +25,7 @@ namespace ChromiumConcept.Util
             {
                 // Throws if the file holds malformed JSON, and returns null for a file whose
                 // content is the literal null, so callers cannot rely on a non-null list.
-                return JsonConvert.DeserializeObject<List<Preset>>(File.ReadAllText(filename))
-                ;
+                return JsonConvert.DeserializeObject<List<Preset>>(File.ReadAllText(filename));
             }
             else
                 return new List<Preset>();
@@ -42,7 +41,7 @@ namespace ChromiumConcept.Util
                 return File.ReadAllText(filename);
             }
             else
-                return @"[]";
+                return "[]";
 
         }
 
@@ -59,14 +58,7 @@ namespace ChromiumConcept.Util
             string filename = Path.Combine(wallPresetsFolder, profilesFile);
             var json = JsonConvert.SerializeObject(profiles);
 
-            try
-            {
-                File.WriteAllText(filename, json);
-            }
-            catch
-            {
-                throw;
-            }
+            File.WriteAllText(filename, json);
         }
 
         /// <summary>
@@ -83,14 +75,7 @@ namespace ChromiumConcept.Util
 
             string filename = Path.Combine(wallPresetsFolder, profilesFile);
 
-            try
-            {
-                File.WriteAllText(filename, json);
-            }
-            catch
-            {
-                throw;
-            }
+            File.WriteAllText(filename, json);
         }
 
         public static Preset ReadLast()
@@ -116,15 +101,8 @@ namespace ChromiumConcept.Util
             string filename = Path.Combine(wallPresetsFolder, lastProfileFile);
             var json = JsonConvert.SerializeObject(profile);
 
-            try
-            {
-                // WriteAllText replaces the whole file, so only one last preset is ever kept.
-                File.WriteAllText(filename, json);
-            }
-            catch
-            {
-                throw;
-            }
+            // WriteAllText replaces the whole file, so only one last preset is ever kept.
+            File.WriteAllText(filename, json);
         }
     }
 }
