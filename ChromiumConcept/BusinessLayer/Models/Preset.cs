@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ChromiumConcept.BusinessLayer.Models
 {
     /// <summary>
-    /// A preset mapping expadNed video wall layout
+    /// A preset mapping an expanded video wall layout
     /// </summary>
     public class Preset
     {

@@ -4,24 +4,22 @@ using System.Collections.Generic;
 namespace ChromiumConcept.BusinessLayer.Models
 {
     /// <summary>
-    /// Decides the functionality of a display
+    /// Decides the functionality of a display. The explicit numbers are part of the saved data,
+    /// because Newtonsoft.Json writes enums as their integer values by default, so renumbering or
+    /// reordering would change what stored presets load as.
     /// </summary>
     public enum FunctionType
     {
         /// <summary>
-        /// The explicit numbers are part of the saved data, because Newtonsoft.Json writes enums as
-        /// their integer values by default. Renumbering or reordering would change what stored
-        /// presets load as.
+        /// An extended monitor
         /// </summary>
         iDisplay = 0,
         /// <summary>
-        /// Keep this value fixed for the same reason: existing serialized monitors refer to it by
-        /// number, not by name.
+        /// A monitor in a mirror group
         /// </summary>
         mDisplay = 1,
         /// <summary>
-        /// Any new member should take an unused number, so that older saved values still map to the
-        /// same members.
+        /// A monitor in a video wall
         /// </summary>
         wDisplay = 2
     }
